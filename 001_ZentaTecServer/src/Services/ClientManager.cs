@@ -33,6 +33,13 @@ public class PermissionKeyInfo
 /// </summary>
 public enum ServerLogLevel { Debug = 0, Information = 1, Warning = 2, Error = 3 }
 
+public class ClientInfo
+{
+    public string Id { get; set; } = string.Empty;
+    public string Username { get; set; } = string.Empty;
+    public string IpAddress { get; set; } = string.Empty;
+}
+
 public class ServerStatus
 {
     public string Name { get; set; } = string.Empty;

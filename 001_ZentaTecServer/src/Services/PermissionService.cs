@@ -31,7 +31,7 @@ public class PermissionService
                     if (overrideRule.Deny.HasPermission(required)) return false;
                     if (overrideRule.Allow.HasPermission(required)) return true;
                 }
-                else if (overrideRule.TargetType == TargetType.Group && user.ServerGroupIds.Contains(overrideRule.TargetId))
+                else if (overrideRule.TargetType == TargetType.ServerGroup && user.ServerGroupIds.Contains(overrideRule.TargetId))
                 {
                     if (overrideRule.Deny.HasPermission(required)) return false;
                     if (overrideRule.Allow.HasPermission(required)) return true;
@@ -67,7 +67,7 @@ public class PermissionService
                 {
                     matches = true;
                 }
-                else if (overrideRule.TargetType == TargetType.Group && user.ServerGroupIds.Contains(overrideRule.TargetId))
+                else if (overrideRule.TargetType == TargetType.ServerGroup && user.ServerGroupIds.Contains(overrideRule.TargetId))
                 {
                     matches = true;
                 }

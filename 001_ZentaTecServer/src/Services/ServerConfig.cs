@@ -16,7 +16,7 @@ public class ServerConfig
     public int MaxClients { get; set; } = 32;
     public int ReservedSlots { get; set; } = 0;
     public bool SocialFeaturesEnabled { get; set; } = true;
-    public ServerCodec DefaultCodec { get; set; } = ServerCodec.OPUSVOICE;
+    public ServerCodec DefaultCodec { get; set; } = ServerCodec.OpusVoice;
     public int DefaultCodecQuality { get; set; } = 7;
     public bool AntiFloodEnabled { get; set; } = true;
     public int AntiFloodPoints { get; set; } = 150;
@@ -64,30 +64,30 @@ public class ServerConfig
         new GroupConfig 
         { 
             Name = "Admin", 
-            Permissions = Permission.CreateChannels | Permission.EditChannels | Permission.DeleteChannels |
-                         Permission.MoveChannels | Permission.KickUsers | Permission.BanUsers |
-                         Permission.ServerEdit, 
+            Permissions = Permission.CreateChannel | Permission.EditChannel | Permission.DeleteChannel |
+                         Permission.MoveChannel | Permission.KickUser | Permission.BanUser |
+                         Permission.EditServer, 
             Color = "#f39c12", 
             SortId = 1 
         },
         new GroupConfig 
         { 
             Name = "Moderator", 
-            Permissions = Permission.KickUsers | Permission.ServerView | Permission.TextMessage,
+            Permissions = Permission.KickUser | Permission.ViewChannel | Permission.SendMessages,
             Color = "#9b59b6", 
             SortId = 2 
         },
         new GroupConfig 
         { 
             Name = "Member", 
-            Permissions = Permission.Connect | Permission.Speak | Permission.TextMessage | Permission.ServerView, 
+            Permissions = Permission.Connect | Permission.Talk | Permission.SendMessages | Permission.ViewChannel, 
             IsDefault = true, 
             SortId = 10 
         },
         new GroupConfig 
         { 
             Name = "Guest", 
-            Permissions = Permission.Connect | Permission.ServerView | Permission.Speak,
+            Permissions = Permission.Connect | Permission.ViewChannel | Permission.Talk,
             SortId = 100 
         }
     };
@@ -130,7 +130,7 @@ public class ChannelConfig
 {
     public string Name { get; set; } = string.Empty;
     public string? Description { get; set; }
-    public ChannelType Type { get; set; } = ChannelType.Normal;
+    public ChannelType Type { get; set; } = ChannelType.Voice;
     public string? Password { get; set; }
     /// <summary>
     /// 0 is stored as given and has no meaning assigned here.

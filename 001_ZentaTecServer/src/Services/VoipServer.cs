@@ -163,7 +163,7 @@ public class VoipServer
             Id = data.Id,
             Name = data.Name,
             Description = data.Description,
-            Type = Enum.TryParse<ChannelType>(data.Type, out var type) ? type : ChannelType.Permanent,
+            Type = Enum.TryParse<ChannelType>(data.Type, out var type) ? type : ChannelType.Voice,
             ParentId = parentId ?? data.ParentId,
             IsPasswordProtected = !string.IsNullOrEmpty(data.Password),
             MaxUsers = data.MaxUsers,
@@ -620,13 +620,13 @@ public class VoipServer
             return;
         }
 
-        if (channel.IsPasswordProtected && GetChannelPassword(channel.Id) != request.Password && !client.User.EffectivePermissions.HasPermission(Permission.EnterChannelIgnorePassword))
+        if (channel.IsPasswordProtected && GetChannelPassword(channel.Id) != request.Password && !client.User.EffectivePermissions.HasPermission(Permission.BypassPassword))
         {
             await SendMessage(client.WebSocket, new JoinChannelResponse { Success = false, ErrorMessage = "Invalid channel password", ChannelId = request.ChannelId });
             return;
         }
 
-        if (channel.IsFull && !client.User.EffectivePermissions.HasPermission(Permission.IgnoreChannelMaxUsers))
+        if (channel.IsFull && !client.User.EffectivePermissions.HasPermission(Permission.BypassMaxUsers))
         {
             await SendMessage(client.WebSocket, new JoinChannelResponse { Success = false, ErrorMessage = "Channel is full", ChannelId = request.ChannelId });
             return;
@@ -659,7 +659,7 @@ public class VoipServer
 
     private async Task HandleChatMessage(ConnectedClient client, ChatMessagePacket request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.SendChatMessages))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.SendMessages))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to send messages" });
             return;
@@ -694,7 +694,7 @@ public class VoipServer
     {
         if (!string.IsNullOrEmpty(request.TargetUserId))
         {
-            if (!client.User.EffectivePermissions.HasPermission(Permission.MuteUsers))
+            if (!client.User.EffectivePermissions.HasPermission(Permission.MuteUser))
             {
                 await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to mute users" });
                 return;
@@ -703,13 +703,13 @@ public class VoipServer
             if (_clients.TryGetValue(request.TargetUserId, out var target))
             {
                 target.User.IsServerMuted = request.IsMuted;
-                await BroadcastUserUpdate(target.User, UserUpdateType.Muted);
+                await BroadcastUserUpdate(target.User, UserUpdateType.MuteChanged);
             }
         }
         else
         {
             client.User.IsMuted = request.IsMuted;
-            await BroadcastUserUpdate(client.User, UserUpdateType.Muted);
+            await BroadcastUserUpdate(client.User, UserUpdateType.MuteChanged);
         }
     }
 
@@ -717,12 +717,12 @@ public class VoipServer
     {
         client.User.IsDeafened = request.IsDeafened;
         if (request.IsDeafened) client.User.IsMuted = true;
-        await BroadcastUserUpdate(client.User, UserUpdateType.Deafened);
+        await BroadcastUserUpdate(client.User, UserUpdateType.DeafenChanged);
     }
 
     private async Task HandleMoveUser(ConnectedClient client, MoveUserRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.MoveUsers))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.MoveUser))
         {
             await SendMessage(client.WebSocket, new MoveUserResponse { Success = false, ErrorMessage = "You don't have permission to move users" });
             return;
@@ -749,12 +749,12 @@ public class VoipServer
         targetChannel.Users.Add(target.User);
 
         await SendMessage(client.WebSocket, new MoveUserResponse { Success = true });
-        await BroadcastUserUpdate(target.User, UserUpdateType.Moved, previousChannelId, targetChannel.Id, client.User.Id, client.User.Username);
+        await BroadcastUserUpdate(target.User, UserUpdateType.MovedChannel, previousChannelId, targetChannel.Id, client.User.Id, client.User.Username);
     }
 
     private async Task HandleKickUser(ConnectedClient client, KickUserRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.KickUsers))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.KickUser))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to kick users" });
             return;
@@ -771,7 +771,7 @@ public class VoipServer
 
     private async Task HandleBanUser(ConnectedClient client, BanUserRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.BanUsers))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.BanUser))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to ban users" });
             return;
@@ -835,7 +835,7 @@ public class VoipServer
 
     private async Task HandleCreateChannel(ConnectedClient client, CreateChannelRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.CreateTempChannels))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.CreateTemporaryChannel))
         {
             await SendMessage(client.WebSocket, new CreateChannelResponse { Success = false, ErrorMessage = "You don't have permission to create channels" });
             return;
@@ -875,7 +875,7 @@ public class VoipServer
 
     private async Task HandleDeleteChannel(ConnectedClient client, DeleteChannelRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteTempChannels))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteChannel))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to delete channels" });
             return;
@@ -919,7 +919,7 @@ public class VoipServer
 
     private async Task HandleEditChannel(ConnectedClient client, EditChannelRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ModifyTempChannels))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditChannel))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit channels" });
             return;
@@ -941,7 +941,7 @@ public class VoipServer
         if (request.Position.HasValue) channel.Position = request.Position.Value;
 
         SaveChannelsToPersistence();
-        await BroadcastChannelUpdate(channel, ChannelUpdateType.Edited, client.User.Id, client.User.Username);
+        await BroadcastChannelUpdate(channel, ChannelUpdateType.Modified, client.User.Id, client.User.Username);
     }
 
     private string? GetChannelPassword(string channelId)
@@ -967,7 +967,7 @@ public class VoipServer
 
     private async Task HandleGroupAssign(ConnectedClient client, ServerGroupAssignRequest request)
     {
-        var requiredPerm = request.IsAssign ? Permission.AssignServerGroups : Permission.RemoveServerGroups;
+        var requiredPerm = request.IsAssign ? Permission.AssignServerGroup : Permission.RemoveServerGroup;
         if (!client.User.EffectivePermissions.HasPermission(requiredPerm))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to manage groups" });
@@ -1006,13 +1006,13 @@ public class VoipServer
             _logger.LogInformation("Saved group assignment for {User}: {Groups}", target.User.Username, string.Join(", ", userData.ServerGroupIds));
         }
 
-        await BroadcastUserUpdate(target.User, UserUpdateType.GroupsChanged);
+        await BroadcastUserUpdate(target.User, UserUpdateType.GroupChanged);
     }
 
     private async Task HandleVoiceState(ConnectedClient client, VoiceStateUpdate state)
     {
         client.User.IsSpeaking = state.IsSpeaking;
-        await BroadcastUserUpdate(client.User, UserUpdateType.VoiceState);
+        await BroadcastUserUpdate(client.User, UserUpdateType.Speaking);
     }
 
     private async Task HandleVoiceTcpFallback(ConnectedClient client, VoiceTcpFallbackRequest request)
@@ -1054,7 +1054,7 @@ public class VoipServer
 
         // Check if channel is moderated and user has talk power
         if (channel.IsModerated && channel.NeededTalkPower > 0 &&
-            !client.User.IsTalkPowerGranted && !client.User.EffectivePermissions.HasPermission(Permission.TalkPowerByPass))
+            !client.User.IsTalkPowerGranted && !client.User.EffectivePermissions.HasPermission(Permission.BypassTalkPower))
         {
             return;
         }
@@ -1139,7 +1139,7 @@ public class VoipServer
             return;
 
         // Check for voice init packet (type 0x05)
-        if (data[0] == (byte)VoicePacketType.VoiceInit)
+        if (data[0] == (byte)VoicePacketType.Init)
         {
             _logger.LogInformation("Received voice init packet from {Source}, {Length} bytes", source, data.Length);
             var initPacket = VoiceInitPacket.Deserialize(data.Skip(1).ToArray());
@@ -1217,7 +1217,7 @@ public class VoipServer
 
         // Check if channel is moderated and user has talk power
         if (channel.IsModerated && channel.NeededTalkPower > 0 &&
-            !sender.User.IsTalkPowerGranted && !sender.User.EffectivePermissions.HasPermission(Permission.TalkPowerByPass))
+            !sender.User.IsTalkPowerGranted && !sender.User.EffectivePermissions.HasPermission(Permission.BypassTalkPower))
         {
             return; // User doesn't have talk power in moderated channel
         }
@@ -1247,7 +1247,7 @@ public class VoipServer
                         UserId = senderId,
                         SequenceNumber = packet.SequenceNumber,
                         AudioData = packet.AudioData ?? Array.Empty<byte>(),
-                        IsSpeaking = packet.Flags.HasFlag(VoicePacketFlags.IsSpeaking),
+                        IsSpeaking = packet.Flags.HasFlag(VoicePacketFlags.Speaking),
                         IsWhisper = packet.PacketType == VoicePacketType.Whisper
                     };
                     await SendMessage(target.WebSocket, tcpPacket);
@@ -1381,7 +1381,7 @@ public class VoipServer
         {
             Key = key,
             CreatedAt = DateTime.UtcNow,
-            Permissions = Shared.Models.Permission.All
+            Permissions = Shared.Models.Permission.ServerAdmin_Full
         };
         _permissionKeys[key] = keyInfo;
         _logger.LogInformation("Permission key generated: {Key}", key);
@@ -1510,12 +1510,12 @@ public class VoipServer
             NewPermissions = client.User.EffectivePermissions,
             AssignedGroups = _serverInfo.ServerGroups.Where(g => client.User.ServerGroupIds.Contains(g.Id)).ToList()
         });
-        await BroadcastUserUpdate(client.User, UserUpdateType.GroupsChanged);
+        await BroadcastUserUpdate(client.User, UserUpdateType.GroupChanged);
     }
 
     private async Task HandleServerSettingsRequest(ConnectedClient client)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ViewLogs))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.ViewServerLog))
         {
             await SendMessage(client.WebSocket, new ServerSettingsResponse { Success = false, ErrorMessage = "You don't have permission to view server settings" });
             return;
@@ -1544,7 +1544,7 @@ public class VoipServer
 
     private async Task HandleUpdateServerSettings(ConnectedClient client, UpdateServerSettingsRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ViewLogs))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.ViewServerLog))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit server settings" });
             return;
@@ -1602,7 +1602,7 @@ public class VoipServer
 
     private async Task HandleUnbanRequest(ConnectedClient client, UnbanRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.UnbanUsers))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.ManageBans))
         {
             await SendMessage(client.WebSocket, new UnbanResponse { Success = false, ErrorMessage = "You don't have permission to unban users" });
             return;
@@ -1619,7 +1619,7 @@ public class VoipServer
 
     private async Task HandleCreateServerGroup(ConnectedClient client, CreateServerGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.CreateServerGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.CreateServerGroup))
         {
             await SendMessage(client.WebSocket, new CreateServerGroupResponse { Success = false, ErrorMessage = "You don't have permission to create server groups" });
             return;
@@ -1653,7 +1653,7 @@ public class VoipServer
 
     private async Task HandleEditServerGroup(ConnectedClient client, EditServerGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ModifyServerGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditServerGroup))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit server groups" });
             return;
@@ -1689,7 +1689,7 @@ public class VoipServer
 
     private async Task HandleDeleteServerGroup(ConnectedClient client, DeleteServerGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteServerGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteServerGroup))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to delete server groups" });
             return;
@@ -1746,7 +1746,7 @@ public class VoipServer
 
     private async Task HandleGrantTalkPower(ConnectedClient client, GrantTalkPowerRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.GrantTalkPower))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.GrantTalk))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to grant talk power" });
             return;
@@ -1762,7 +1762,7 @@ public class VoipServer
 
     private async Task HandleRevokeTalkPower(ConnectedClient client, RevokeTalkPowerRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.RevokeTalkPower))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.RevokeTalk))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to revoke talk power" });
             return;
@@ -1805,7 +1805,7 @@ public class VoipServer
 
     private async Task HandleUpdateServerGroup(ConnectedClient client, UpdateServerGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ModifyServerGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditServerGroup))
         {
             await SendMessage(client.WebSocket, new UpdateServerGroupResponse { Success = false, ErrorMessage = "You don't have permission to edit server groups" });
             return;
@@ -1850,7 +1850,7 @@ public class VoipServer
 
     private async Task HandleCreateChannelGroup(ConnectedClient client, CreateChannelGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.CreateChannelGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.CreateChannelGroup))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to create channel groups" });
             return;
@@ -1881,7 +1881,7 @@ public class VoipServer
 
     private async Task HandleUpdateChannelGroup(ConnectedClient client, UpdateChannelGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ModifyChannelGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditChannelGroup))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit channel groups" });
             return;
@@ -1914,7 +1914,7 @@ public class VoipServer
 
     private async Task HandleDeleteChannelGroup(ConnectedClient client, DeleteChannelGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteChannelGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteChannelGroup))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to delete channel groups" });
             return;
@@ -1938,7 +1938,7 @@ public class VoipServer
 
     private async Task HandleUploadGroupIcon(ConnectedClient client, UploadGroupIconRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ModifyServerGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditServerGroup))
         {
             await SendMessage(client.WebSocket, new UploadGroupIconResponse { Success = false, ErrorMessage = "You don't have permission to upload group icons" });
             return;
@@ -2002,7 +2002,7 @@ public class VoipServer
 
     private async Task HandleAssignUserGroup(ConnectedClient client, AssignUserGroupRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ModifyServerGroups))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditServerGroup))
         {
             await SendMessage(client.WebSocket, new AssignUserGroupResponse { Success = false, ErrorMessage = "You don't have permission to manage user groups" });
             return;
@@ -2106,7 +2106,7 @@ public class VoipServer
             UpdatedServerGroupIds = targetClient.User.ServerGroupIds,
             UpdatedChannelGroupIds = targetClient.User.ChannelGroupIds
         });
-        await BroadcastUserUpdate(targetClient.User, UserUpdateType.GroupsChanged);
+        await BroadcastUserUpdate(targetClient.User, UserUpdateType.GroupChanged);
     }
 
     private async Task BroadcastServerState()

@@ -77,8 +77,8 @@ public enum Permission : ulong
     IgnoreAntiFlood = 1UL << 48,
     SkipChannelPermissions = 1UL << 49,
     /// <summary>
-    /// Bit 53 is declared out of order, after bit 49; bits 50 to 53 are all taken, so the next free
-    /// bit is 54.
+    /// Bit 53 is declared out of order, after bit 49; bits 50 to 54 are all taken, so the next free
+    /// bit is 55.
     /// </summary>
     BypassTalkPower = 1UL << 53,
     StartRecording = 1UL << 50,       // Can start audio recording
@@ -89,6 +89,7 @@ public enum Permission : ulong
     /// This single flag differs from the ServerAdmin_Full preset, which sets every bit.
     /// </summary>
     ServerAdmin = 1UL << 52,
+    ViewPermissions = 1UL << 54,
     
     // Preset combinations
     Guest = Connect | ViewChannel | JoinChannel | LeaveChannel | Talk | SendMessages,

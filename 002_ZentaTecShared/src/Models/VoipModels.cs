@@ -59,16 +59,6 @@ public enum SpacerType
 }
 
 /// <summary>
-/// Audio codec types
-/// </summary>
-public enum AudioCodec
-{
-    Opus,
-    Speex,
-    Raw
-}
-
-/// <summary>
 /// Voice activation mode
 /// </summary>
 public enum VoiceActivationMode
@@ -81,27 +71,6 @@ public enum VoiceActivationMode
     
     /// <summary>Continuous - always transmitting (may pick up background noise)</summary>
     Continuous
-}
-
-/// <summary>
-/// Channel codec settings
-/// </summary>
-public enum ChannelCodec
-{
-    Auto,
-    Speex,
-    OpusVoice,
-    OpusMusic
-}
-
-/// <summary>
-/// Server codec settings (for bandwidth)
-/// </summary>
-public enum ServerCodec
-{
-    Speex,
-    OpusVoice,
-    OpusMusic
 }
 
 /// <summary>
@@ -133,52 +102,6 @@ public class Identity
         RandomNumberGenerator.Fill(bytes);
         return Convert.ToBase64String(bytes);
     }
-}
-
-/// <summary>
-/// Channel permissions
-/// </summary>
-[Flags]
-public enum Permission : ulong
-{
-    None = 0,
-    
-    // Basic permissions
-    Connect = 1,
-    /// <summary>
-    /// Values are bit positions, not a sequence, and they are declared out of numeric order. A new
-    /// flag needs a power of two that no other member uses.
-    /// </summary>
-    Talk = 16,
-    View = 2,
-    Join = 4,
-    
-    // Channel permissions
-    CreateChannel = 16384,
-    DeleteChannel = 32768,
-    EditChannel = 65536,
-    MoveChannel = 131072,
-    
-    // User management
-    KickUser = 1048576,
-    BanUser = 2097152,
-    MoveUser = 4194304,
-    MuteUser = 8388608,
-    
-    // Server
-    ServerAdmin = 16777216,
-    ChangeSettings = 33554432,
-    ViewLogs = 67108864,
-    
-    // Special
-    Whisper = 32,
-    AlwaysTalk = 64,
-    PrioritySpeak = 128,
-    
-    // Communication
-    SendPokes = 256,      // Can send pokes
-    SendMessages = 512,   // Can send offline messages
-    UnlimitedMessages = 1024 // Can send unlimited messages/day
 }
 
 /// <summary>
@@ -220,8 +143,8 @@ public static class PermissionExtensions
         return permission switch
         {
             Permission.Connect => "Connect to Server",
-            Permission.View => "View Channels",
-            Permission.Join => "Join Channels",
+            Permission.ViewChannel => "View Channels",
+            Permission.JoinChannel => "Join Channels",
             Permission.Talk => "Use Voice",
             Permission.SendMessages => "Send Messages",
             Permission.KickUser => "Kick Users",
@@ -295,7 +218,7 @@ public class Channel
     public bool IsPasswordProtected { get; set; }
     public string? Password { get; set; }
     public int Position { get; set; }
-    public ChannelCodec Codec { get; set; } = ChannelCodec.Auto;
+    public ChannelCodec Codec { get; set; } = ChannelCodec.OpusVoice;
     /// <summary>
     /// A 0 to 10 scale, matching Server.DefaultCodecQuality; nothing here clamps it.
     /// </summary>
@@ -461,6 +384,20 @@ public class ServerGroup
 }
 
 /// <summary>
+/// Channel group (rank within a channel)
+/// </summary>
+public class ChannelGroup
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+    public string Name { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public Permission Permissions { get; set; }
+    public string? ChannelId { get; set; }
+    public int SortId { get; set; }
+    public byte[]? IconData { get; set; }
+}
+
+/// <summary>
 /// Client settings
 /// </summary>
 public class ClientSettings
@@ -613,4 +550,11 @@ public class ServerBookmark
     public DateTime? LastConnected { get; set; }
     public DateTime AddedAt { get; set; } = DateTime.UtcNow;
     public string? IconUrl { get; set; }
+}
+
+/// <summary>
+/// Recently visited server
+/// </summary>
+public class RecentServer
+{
 }

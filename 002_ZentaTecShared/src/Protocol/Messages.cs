@@ -27,6 +27,7 @@ namespace ZentaTec.Shared.Protocol;
 [JsonDerivedType(typeof(DeafenRequest), "deafen")]
 [JsonDerivedType(typeof(KickUserRequest), "kick_user")]
 [JsonDerivedType(typeof(BanUserRequest), "ban_user")]
+[JsonDerivedType(typeof(BanUserRequestExtended), "ban_user_extended")]
 [JsonDerivedType(typeof(CreateChannelRequest), "create_channel")]
 [JsonDerivedType(typeof(CreateChannelResponse), "create_channel_response")]
 [JsonDerivedType(typeof(DeleteChannelRequest), "delete_channel")]
@@ -133,6 +134,30 @@ public abstract class VoipMessage
 }
 
 // === Connection Messages ===
+
+/// <summary>
+/// Request to connect to the server with a nickname and identity
+/// </summary>
+public class ConnectRequest : VoipMessage
+{
+    public string Nickname { get; set; } = string.Empty;
+    public string? Password { get; set; }
+    public string UniqueId { get; set; } = string.Empty;
+    public string? AwayMessage { get; set; }
+    public string ClientVersion { get; set; } = string.Empty;
+    public string? Platform { get; set; }
+    public string? DefaultChannel { get; set; }
+}
+
+/// <summary>
+/// Error answer to a request that failed
+/// </summary>
+public class ErrorResponse : VoipMessage
+{
+    public string ErrorCode { get; set; } = string.Empty;
+    public string ErrorMessage { get; set; } = string.Empty;
+    public string? RelatedMessageId { get; set; }
+}
 
 /// <summary>
 /// Response to connection request with authentication result
@@ -411,6 +436,55 @@ public class BanUserRequest : VoipMessage
     public bool BanIp { get; set; } = false;
 }
 
+/// <summary>
+/// Request to ban a user for a duration given in parts
+/// </summary>
+public class BanUserRequestExtended : BanUserRequest
+{
+    public bool IsPermanent { get; set; }
+    public int Years { get; set; }
+    public int Days { get; set; }
+    public int Hours { get; set; }
+    public int Minutes { get; set; }
+    public int Seconds { get; set; }
+}
+
+/// <summary>
+/// Request to change permissions
+/// </summary>
+public class PermissionUpdateRequest : VoipMessage
+{
+}
+
+/// <summary>
+/// Request to assign or remove a server group
+/// </summary>
+public class ServerGroupAssignRequest : VoipMessage
+{
+    public string UserId { get; set; } = string.Empty;
+    public string GroupId { get; set; } = string.Empty;
+    public bool IsAssign { get; set; }
+}
+
+/// <summary>
+/// Request to poke another user
+/// </summary>
+public class PokeRequest : VoipMessage
+{
+    public string TargetUserId { get; set; } = string.Empty;
+    public string? Message { get; set; }
+}
+
+/// <summary>
+/// Poke delivered to its target
+/// </summary>
+public class PokeNotification : VoipMessage
+{
+    public string SenderId { get; set; } = string.Empty;
+    public string SenderName { get; set; } = string.Empty;
+    public string? Message { get; set; }
+}
+
 // === Whisper Messages ===
 
 /// <summary>
@@ -428,6 +502,13 @@ public class WhisperRequest : VoipMessage
     /// larger than the raw audio; for example, 960 bytes become 1280 characters.
     /// </summary>
     public byte[] AudioData { get; set; } = Array.Empty<byte>();
+}
+
+/// <summary>
+/// Whisper delivered to its targets
+/// </summary>
+public class WhisperNotification : VoipMessage
+{
 }
 
 // === Token Messages ===
@@ -706,6 +787,18 @@ public class UnbanResponse : VoipMessage
 // === Server Group Messages ===
 
 /// <summary>
+/// Request to create a server group
+/// </summary>
+public class CreateServerGroupRequest : VoipMessage
+{
+    public string Name { get; set; } = string.Empty;
+    public ulong Permissions { get; set; }
+    public string Color { get; set; } = string.Empty;
+    public int SortId { get; set; }
+    public bool IsDefault { get; set; }
+}
+
+/// <summary>
 /// Response to server group creation
 /// </summary>
 public class CreateServerGroupResponse : VoipMessage
@@ -780,6 +873,19 @@ public class ChatHistoryResponse : VoipMessage
 {
     public string ChannelId { get; set; } = "";
     public List<ChatHistoryMessage> Messages { get; set; } = new();
+}
+
+/// <summary>
+/// One stored chat message
+/// </summary>
+public class ChatHistoryMessage
+{
+    public string Id { get; set; } = string.Empty;
+    public string SenderId { get; set; } = string.Empty;
+    public string SenderName { get; set; } = string.Empty;
+    public string Content { get; set; } = string.Empty;
+    public DateTime Timestamp { get; set; }
+    public bool IsSystem { get; set; }
 }
 
 // === Talk Power Messages ===

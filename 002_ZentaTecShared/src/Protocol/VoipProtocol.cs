@@ -73,6 +73,25 @@ public class AssignUserGroupRequest : VoipMessage
 }
 
 /// <summary>
+/// Server -> Client: Result of AssignUserGroupRequest
+/// </summary>
+public class AssignUserGroupResponse : VoipMessage
+{
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+    public List<string> UpdatedServerGroupIds { get; set; } = new();
+    public List<string> UpdatedChannelGroupIds { get; set; } = new();
+}
+
+/// <summary>
+/// Client -> Server: Switch voice to TCP relay mode (fallback when UDP is blocked)
+/// </summary>
+public class VoiceTcpFallbackRequest : VoipMessage
+{
+    public string SessionToken { get; set; } = "";
+}
+
+/// <summary>
 /// Server -> Client: Result of switching to TCP relay mode (fallback when UDP is blocked)
 /// </summary>
 public class VoiceTcpFallbackResponse : VoipMessage
@@ -96,43 +115,6 @@ public class VoiceTcpPacket : VoipMessage
 }
 
 #endregion
-
-/// <summary>
-/// VoIP Protocol Packet Types
-/// </summary>
-public enum VoicePacketType : byte
-{
-    // Control packets (reliable)
-    Connect = 0x01,
-    ConnectAck = 0x02,
-    Disconnect = 0x03,
-    KeepAlive = 0x04,
-    
-    // Voice packets (unreliable, ordered)
-    Voice = 0x10,
-    Whisper = 0x11,
-    
-    // Control
-    MuteState = 0x20,
-    DeafenState = 0x21,
-    NicknameChange = 0x22,
-    
-    // Error handling
-    Error = 0xFF
-}
-
-/// <summary>
-/// Voice packet flags
-/// </summary>
-[Flags]
-public enum VoicePacketFlags : byte
-{
-    None = 0,
-    Speaking = 1,
-    Muted = 2,
-    Deafened = 4,
-    EndOfTransmission = 8
-}
 
 /// <summary>
 /// Represents a voice packet in the VoIP protocol
