@@ -31,7 +31,7 @@ class Program
             {
                 // All services are singletons, so the command loop and the hosted server share one
                 // VoipServer and one ServerConfig instance.
-                services.AddSingleton<ServerConfig>();
+                services.AddSingleton(ServerConfig.Load());
                 services.AddSingleton<ServerDataService>();
                 services.AddSingleton<PermissionService>();
                 services.AddSingleton<ChannelService>();
@@ -119,8 +119,10 @@ public class ConsoleCommandService : BackgroundService
                 // arrives.
                 var input = await Task.Run(() => Console.ReadLine(), stoppingToken);
                 
-                // ReadLine returns null at end of input; without this check a closed stdin would
-                // fail at parts[0]. Blank lines just reprompt.
+                // ReadLine returns null at end of input, which ends the command loop; the server
+                // keeps running. Blank lines just reprompt.
+                if (input == null)
+                    break;
                 if (string.IsNullOrWhiteSpace(input))
                     continue;
 

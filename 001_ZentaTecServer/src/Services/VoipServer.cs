@@ -163,7 +163,10 @@ public class VoipServer
             Id = data.Id,
             Name = data.Name,
             Description = data.Description,
+            Topic = data.Topic,
             Type = Enum.TryParse<ChannelType>(data.Type, out var type) ? type : ChannelType.Voice,
+            Codec = Enum.TryParse<ChannelCodec>(data.Codec, out var codec) ? codec : ChannelCodec.OpusVoice,
+            CodecQuality = data.CodecQuality,
             ParentId = parentId ?? data.ParentId,
             IsPasswordProtected = !string.IsNullOrEmpty(data.Password),
             MaxUsers = data.MaxUsers,
@@ -816,6 +819,7 @@ public class VoipServer
 
             var ban = new Shared.Models.Ban
             {
+                Id = banData.Id,
                 UniqueId = target.User.UniqueId,
                 IpAddress = request.BanIp ? target.IpAddress : null,
                 Username = target.User.Username,
@@ -1613,6 +1617,7 @@ public class VoipServer
 
         if (success)
         {
+            _serverInfo.Bans.RemoveAll(b => b.Id == request.BanId);
             _logger.LogInformation("Ban {BanId} removed by {User}", request.BanId, client.User.Username);
         }
     }
