@@ -31,4 +31,35 @@ public class ConnectionTests
         var seen = await alice.NextAsync<UserUpdateNotification>(n => n.UpdateType == UserUpdateType.Connected && n.User.Username == "bob");
         Assert.Equal("default", seen.User.CurrentChannelId);
     }
+
+    [Fact]
+    public async Task ConnectIsRefusedForEmptyNicknameWrongPasswordAndFullServer()
+    {
+        await using var server = await TestServer.StartAsync(c => { c.Password = "secret"; c.MaxClients = 2; c.ReservedSlots = 1; });
+        await using var nameless = await server.ConnectAsync(" ", password: "secret");
+        Assert.Equal((false, ErrorCodes.InvalidNickname), (nameless.Connect.Success, nameless.Connect.ErrorCode));
+        await using var intruder = await server.ConnectAsync("intruder", password: "guess");
+        Assert.Equal(ErrorCodes.InvalidPassword, intruder.Connect.ErrorCode);
+        await using var first = await server.ConnectAsync("first", password: "secret");
+        Assert.True(first.Connect.Success);
+        await using var second = await server.ConnectAsync("second", password: "secret");
+        Assert.Equal(ErrorCodes.ServerFull, second.Connect.ErrorCode);
+    }
+
+    [Fact]
+    public async Task DisconnectAndPingAreHandled()
+    {
+        await using var server = await TestServer.StartAsync();
+        await using var alice = await server.ConnectAsync("alice");
+        await using var bob = await server.ConnectAsync("bob");
+
+        await bob.SendAsync(new DisconnectRequest());
+        var gone = await alice.NextAsync<UserUpdateNotification>(n => n.UpdateType == UserUpdateType.Disconnected);
+        Assert.Equal(bob.UserId, gone.User.Id);
+
+        await alice.SendAsync(new PingPacket { ClientTime = 42 });
+        Assert.Equal(42, (await alice.NextAsync<PongPacket>()).ClientTime);
+        // The server's own ping comes every 10 seconds.
+        Assert.True((await alice.NextAsync<PingPacket>(timeoutMs: 12000)).ClientTime > 0);
+    }
 }
