@@ -35,6 +35,10 @@ public class SharedTests
         var keepAlive = VoicePacket.Deserialize(VoicePacket.CreateKeepAlive(id).Serialize())!;
         Assert.Equal((VoicePacketType.KeepAlive, 0), (keepAlive.PacketType, keepAlive.AudioData.Length));
         Assert.Null(VoicePacket.Deserialize(new byte[VoicePacket.HeaderSize - 1]));
+        var target = Guid.NewGuid();
+        var whisper = VoicePacket.Deserialize(VoicePacket.CreateWhisper(id, 7, new byte[] { 4, 5 }, new[] { target }).Serialize())!;
+        Assert.Equal((VoicePacketType.Whisper, target), (whisper.PacketType, Assert.Single(whisper.WhisperTargets!)));
+        Assert.Equal(new byte[] { 4, 5 }, whisper.AudioData);
 
         var init = new VoiceInitPacket { UserId = id, SessionToken = "tökén", PreferredCodec = 2, SampleRate = 16000, Channels = 2 };
         var data = init.Serialize();

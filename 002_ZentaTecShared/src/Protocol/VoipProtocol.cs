@@ -169,8 +169,21 @@ public class VoicePacket
         BinaryPrimitives.WriteUInt16BigEndian(span.Slice(17, 2), SequenceNumber);
         span[19] = (byte)Flags;
 
+        // Whisper targets follow the header as a count and 16 bytes per target; the audio comes last
+        var offset = HeaderSize;
+        if (WhisperTargets != null)
+        {
+            BinaryPrimitives.WriteUInt16BigEndian(span.Slice(offset, 2), (ushort)WhisperTargets.Length);
+            offset += 2;
+            foreach (var target in WhisperTargets)
+            {
+                target.TryWriteBytes(span.Slice(offset, 16));
+                offset += 16;
+            }
+        }
+
         // Write audio data
-        AudioData.CopyTo(span.Slice(HeaderSize));
+        AudioData.CopyTo(span.Slice(offset));
 
         return data;
     }
@@ -194,9 +207,22 @@ public class VoicePacket
             Flags = (VoicePacketFlags)span[19]
         };
 
+        // A whisper packet carries its target count and targets before the audio.
+        var offset = HeaderSize;
+        if (packet.PacketType == VoicePacketType.Whisper && data.Length >= HeaderSize + 2)
+        {
+            var count = BinaryPrimitives.ReadUInt16BigEndian(span.Slice(offset, 2));
+            offset += 2;
+            if (data.Length < offset + count * 16)
+                return null;
+            packet.WhisperTargets = new Guid[count];
+            for (var i = 0; i < count; i++, offset += 16)
+                packet.WhisperTargets[i] = new Guid(span.Slice(offset, 16));
+        }
+
         // A header-only packet, such as a keepalive, keeps the empty default audio array.
-        if (data.Length > HeaderSize)
-            packet.AudioData = span.Slice(HeaderSize).ToArray();
+        if (data.Length > offset)
+            packet.AudioData = span.Slice(offset).ToArray();
 
         return packet;
     }
@@ -312,7 +338,7 @@ public class JitterBuffer
 {
     /// <summary>
     /// Keys are ordered numerically, not by wrap-aware age, so after 65535 the low sequence numbers
-    /// sort first.
+    /// sort first; the oldest key is therefore found with IsSequenceOlder.
     /// </summary>
     private readonly SortedDictionary<ushort, VoicePacket> _buffer = new();
     private readonly int _bufferSize;
@@ -340,8 +366,8 @@ public class JitterBuffer
     {
         lock (_lock)
         {
-            // Ignore old packets
-            if (_started && IsSequenceOlder(packet.SequenceNumber, _lastPlayedSequence))
+            // Ignore old packets, and a repeat of the last one played
+            if (_started && (IsSequenceOlder(packet.SequenceNumber, _lastPlayedSequence) || packet.SequenceNumber == _lastPlayedSequence))
                 return;
 
             // A duplicate sequence number overwrites the earlier packet instead of adding a second
@@ -351,7 +377,7 @@ public class JitterBuffer
             // Prevent too large buffer
             while (_buffer.Count > _bufferSize)
             {
-                var firstKey = _buffer.Keys.First();
+                var firstKey = _buffer.Keys.Aggregate((a, b) => IsSequenceOlder(b, a) ? b : a);
                 _buffer.Remove(firstKey);
             }
         }
@@ -383,8 +409,8 @@ public class JitterBuffer
                 return packet;
             }
 
-            // Get the next available packet
-            var nextKey = _buffer.Keys.First();
+            // Get the next available packet, the oldest across the sequence wrap
+            var nextKey = _buffer.Keys.Aggregate((a, b) => IsSequenceOlder(b, a) ? b : a);
             packet = _buffer[nextKey];
             _buffer.Remove(nextKey);
             // Moving the last played mark forward makes later arrivals of skipped packets count as
