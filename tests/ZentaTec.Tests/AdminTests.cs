@@ -73,6 +73,13 @@ public class AdminTests
         var state = await bob.NextAsync<ServerStateUpdate>();
         Assert.Equal(("Renamed", "Hello", 10), (state.Server.Name, state.Server.WelcomeMessage, state.Server.MaxClients));
         Assert.Contains("name: Renamed", File.ReadAllText(Path.Combine(server.DataDirectory, "ServerData.yaml")));
+
+        await admin.SendAsync(new CreateServerGroupRequest { Name = "Log readers", Permissions = (ulong)Permission.ViewServerLog });
+        var readers = (await admin.NextAsync<CreateServerGroupResponse>()).Group!;
+        await admin.SendAsync(new ServerGroupAssignRequest { UserId = bob.UserId, GroupId = readers.Id, IsAssign = true });
+        await bob.NextAsync<UserUpdateNotification>(n => n.UpdateType == UserUpdateType.GroupChanged);
+        await bob.SendAsync(new UpdateServerSettingsRequest { Name = "Mine" });
+        Assert.Equal("permission_denied", (await bob.NextAsync<ErrorResponse>()).ErrorCode);
     }
 
     [Fact]
@@ -94,7 +101,7 @@ public class AdminTests
         Assert.Equal("Server group not found", (await admin.NextAsync<UpdateServerGroupResponse>()).ErrorMessage);
         await admin.SendAsync(new UpdateServerGroupRequest { GroupId = helpers.Id, IsDefault = true });
         Assert.True((await admin.NextAsync<UpdateServerGroupResponse>()).Group!.IsDefault);
-        await bob.NextAsync<ServerStateUpdate>();
+        Assert.Equal("Helpers2", Assert.Single((await bob.NextAsync<ServerStateUpdate>()).Server.ServerGroups, g => g.IsDefault).Name);
 
         await using (var newcomer = await server.ConnectAsync("newcomer"))
         {
@@ -103,11 +110,23 @@ public class AdminTests
         }
         Assert.Single(server.Data.GetAllServerGroups(), g => g.IsDefault);
 
+        async Task<string> DefaultGroupName()
+        {
+            await admin.SendAsync(new ServerGroupListRequest());
+            return Assert.Single((await admin.NextAsync<ServerGroupListResponse>()).Groups, g => g.IsDefault).Name;
+        }
+        await admin.SendAsync(new EditServerGroupRequest { GroupId = "guest", IsDefault = true });
+        Assert.Equal("Guest", await DefaultGroupName());
+        await admin.SendAsync(new CreateServerGroupRequest { Name = "Newbies", IsDefault = true });
+        await admin.NextAsync<CreateServerGroupResponse>();
+        Assert.Equal("Newbies", await DefaultGroupName());
+        Assert.Equal("Newbies", server.Data.GetDefaultServerGroup()!.Name);
+
         await admin.SendAsync(new DeleteServerGroupRequest { GroupId = ServerDataService.ServerAdminGroupId });
         await admin.SendAsync(new DeleteServerGroupRequest { GroupId = helpers.Id });
         await admin.SendAsync(new ServerGroupListRequest());
         var names = (await admin.NextAsync<ServerGroupListResponse>()).Groups.Select(g => g.Name);
-        Assert.Equal(new[] { "Server Admin", "Moderator", "Member", "Guest" }, names);
+        Assert.Equal(new[] { "Server Admin", "Moderator", "Member", "Guest", "Newbies" }, names);
     }
 
     [Fact]

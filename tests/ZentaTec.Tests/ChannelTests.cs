@@ -20,6 +20,9 @@ public class ChannelTests
         var secret = (await alice.NextAsync<CreateChannelResponse>()).Channel!;
         Assert.True(secret.IsPasswordProtected);
         Assert.Null(secret.Password);
+        await using var carol = await TestClient.OpenAsync(server.Config.Port);
+        await carol.SendAsync(new ConnectRequest { Nickname = "carol", UniqueId = "carol-id", DefaultChannel = secret.Id });
+        Assert.Equal("default", (await carol.NextAsync<ConnectResponse>()).ServerInfo!.ConnectedUsers.Single(u => u.Username == "carol").CurrentChannelId);
 
         await alice.SendAsync(new JoinChannelRequest { ChannelId = secret.Id, Password = "wrong" });
         Assert.Equal("Invalid channel password", (await alice.NextAsync<JoinChannelResponse>()).ErrorMessage);

@@ -17,15 +17,21 @@ public class ChatTests
         await using var alice = await server.ConnectAsync("alice");
         await using var bob = await server.ConnectAsync("bob");
         await using var dave = await server.ConnectAsync("dave");
-        await dave.SendAsync(new CreateChannelRequest { Name = "Elsewhere" });
+        await dave.SendAsync(new CreateChannelRequest { Name = "Elsewhere", Password = "pw" });
         var elsewhere = (await dave.NextAsync<CreateChannelResponse>()).Channel!;
-        await dave.SendAsync(new JoinChannelRequest { ChannelId = elsewhere.Id });
+        await dave.SendAsync(new JoinChannelRequest { ChannelId = elsewhere.Id, Password = "pw" });
         await dave.NextAsync<JoinChannelResponse>();
 
         await alice.SendAsync(new ChatMessagePacket { Content = "hi all", Type = MessageType.Channel, SenderName = "forged" });
         var received = await bob.NextAsync<ChatMessagePacket>();
         Assert.Equal(("hi all", "alice", alice.UserId), (received.Content, received.SenderName, received.SenderId));
         Assert.Null(await dave.TryNextAsync<ChatMessagePacket>());
+        await alice.SendAsync(new ChatMessagePacket { Content = "misaddressed", Type = MessageType.Channel, ChannelId = elsewhere.Id });
+        Assert.Equal("default", (await bob.NextAsync<ChatMessagePacket>(m => m.Content == "misaddressed")).ChannelId);
+        await dave.SendAsync(new ChatHistoryRequest { ChannelId = elsewhere.Id });
+        Assert.Empty((await dave.NextAsync<ChatHistoryResponse>()).Messages);
+        await bob.SendAsync(new ChatHistoryRequest { ChannelId = elsewhere.Id });
+        Assert.Equal("permission_denied", (await bob.NextAsync<ErrorResponse>()).ErrorCode);
 
         await alice.SendAsync(new ChatMessagePacket { Content = "psst", Type = MessageType.Private, TargetUserId = dave.UserId });
         Assert.Equal("psst", (await dave.NextAsync<ChatMessagePacket>()).Content);

@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using Xunit;
 using ZentaTec.Server.Services;
 using ZentaTec.Shared.Models;
@@ -59,6 +60,14 @@ public class ConnectionTests
 
         await alice.SendAsync(new PingPacket { ClientTime = 42 });
         Assert.Equal(42, (await alice.NextAsync<PongPacket>()).ClientTime);
+        using var flooder = new ClientWebSocket();
+        await flooder.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Config.Port}/"), CancellationToken.None);
+        var chunk = Enumerable.Repeat((byte)' ', 64 * 1024).ToArray();
+        for (var i = 0; i < 40; i++) await flooder.SendAsync(chunk, WebSocketMessageType.Text, false, CancellationToken.None);
+        using var wait = new CancellationTokenSource(5000);
+        Assert.Equal(WebSocketMessageType.Close, (await flooder.ReceiveAsync(new byte[16], wait.Token)).MessageType);
+        Assert.Equal(WebSocketCloseStatus.MessageTooBig, flooder.CloseStatus);
+
         // The server's own ping comes every 10 seconds.
         Assert.True((await alice.NextAsync<PingPacket>(timeoutMs: 12000)).ClientTime > 0);
     }

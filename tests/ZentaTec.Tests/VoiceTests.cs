@@ -68,6 +68,8 @@ public class VoiceTests
         using var stranger = new VoiceClient();
         await stranger.SendAsync(server, Init("not-a-token"));
         Assert.Null(await stranger.ReceiveRawAsync());
+        await stranger.SendAsync(server, VoicePacket.CreateVoice(alice.Id, 1, new byte[] { 9 }).Serialize());
+        Assert.Null(await bob.ReceiveVoiceAsync(300));
 
         await alice.SendVoiceAsync(server, 1);
         var heard = await bob.ReceiveVoiceAsync();
@@ -145,6 +147,9 @@ public class VoiceTests
         Assert.Equal((Guid.Parse(alice.UserId), (ushort)4), (overUdp!.UserId, overUdp.SequenceNumber));
         Assert.Equal(new byte[] { 7, 8 }, overUdp.AudioData);
         Assert.Equal(new byte[] { 7, 8 }, (await carol.NextAsync<VoiceTcpPacket>()).AudioData);
+        await alice.SendAsync(new VoiceTcpPacket { UserId = carol.UserId, AudioData = new byte[] { 5 }, SequenceNumber = 5 });
+        Assert.Equal(Guid.Parse(alice.UserId), (await bob.ReceiveVoiceAsync())!.UserId);
+        Assert.Equal(alice.UserId, (await carol.NextAsync<VoiceTcpPacket>()).UserId);
 
         await bob.SendVoiceAsync(server, 9);
         var overTcp = await alice.NextAsync<VoiceTcpPacket>();

@@ -24,6 +24,14 @@ public class VoipServer
     private readonly ConcurrentDictionary<string, PermissionKeyInfo> _permissionKeys = new();
     private readonly ConcurrentDictionary<string, List<ChatMessageData>> _chatHistory = new();
     private readonly ConcurrentDictionary<string, string> _channelPasswords = new();
+    /// <summary>One send at a time per WebSocket, as WebSocket allows no parallel sends</summary>
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new();
+
+    /// <summary>
+    /// Longest control message taken from a client, in characters: room for a 1 MB group icon in
+    /// base64 with the rest of its message
+    /// </summary>
+    private const int MaxMessageLength = 2 * 1024 * 1024;
 
     private HttpListener? _httpListener;
     private UdpClient? _udpClient;
@@ -322,6 +330,11 @@ public class VoipServer
                     if (result.MessageType == WebSocketMessageType.Text)
                     {
                         messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        if (messageBuilder.Length > MaxMessageLength)
+                        {
+                            await webSocket.CloseAsync(WebSocketCloseStatus.MessageTooBig, "Message too big", cancellationToken);
+                            break;
+                        }
                         if (result.EndOfMessage)
                         {
                             var json = messageBuilder.ToString();
@@ -583,6 +596,11 @@ public class VoipServer
         var defaultChannel = string.IsNullOrEmpty(connect.DefaultChannel)
             ? _serverInfo.Channels.FirstOrDefault(c => c.IsDefault) ?? _serverInfo.Channels.FirstOrDefault()
             : _serverInfo.GetChannelById(connect.DefaultChannel);
+        // A requested channel that would refuse a join (password or full) gives way to the default
+        if (defaultChannel != null && !string.IsNullOrEmpty(connect.DefaultChannel) &&
+            ((defaultChannel.IsPasswordProtected && !user.EffectivePermissions.HasPermission(Permission.BypassPassword)) ||
+             (defaultChannel.IsFull && !user.EffectivePermissions.HasPermission(Permission.BypassMaxUsers))))
+            defaultChannel = _serverInfo.Channels.FirstOrDefault(c => c.IsDefault) ?? _serverInfo.Channels.FirstOrDefault();
 
         if (defaultChannel != null)
         {
@@ -681,6 +699,8 @@ public class VoipServer
         }
         else
         {
+            // A channel message goes to the sender's channel, whatever channel it names
+            request.ChannelId = client.User.CurrentChannelId;
             var channelId = request.ChannelId ?? client.User.CurrentChannelId ?? "";
 
             // Store message in chat history
@@ -842,6 +862,12 @@ public class VoipServer
         if (!client.User.EffectivePermissions.HasPermission(Permission.CreateTemporaryChannel))
         {
             await SendMessage(client.WebSocket, new CreateChannelResponse { Success = false, ErrorMessage = "You don't have permission to create channels" });
+            return;
+        }
+
+        if (!string.IsNullOrEmpty(request.ParentId) && _serverInfo.GetChannelById(request.ParentId) == null)
+        {
+            await SendMessage(client.WebSocket, new CreateChannelResponse { Success = false, ErrorMessage = "Parent channel not found" });
             return;
         }
 
@@ -1063,8 +1089,9 @@ public class VoipServer
             return;
         }
 
-        // Forward voice packet to all users in the same channel
+        // Forward voice packet to all users in the same channel, always as the sending client
         var senderId = client.User.Id;
+        packet.UserId = senderId;
         var recipients = channel.Users.ToList(); // Copy to avoid modification during iteration
 
         foreach (var user in recipients)
@@ -1196,7 +1223,7 @@ public class VoipServer
 
         var senderId = packet.UserId.ToString();
 
-        if (!_clients.TryGetValue(senderId, out var sender))
+        if (!_clients.TryGetValue(senderId, out var sender) || !source.Equals(sender.VoiceEndpoint))
         {
             _logger.LogDebug("Voice packet from unknown sender: {SenderId}", senderId);
             return;
@@ -1375,7 +1402,10 @@ public class VoipServer
 
         var json = message.Serialize();
         var bytes = Encoding.UTF8.GetBytes(json);
-        await webSocket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None);
+        var sendLock = _sendLocks.GetValue(webSocket, _ => new SemaphoreSlim(1, 1));
+        await sendLock.WaitAsync();
+        try { await webSocket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None); }
+        finally { sendLock.Release(); }
     }
 
     public string GeneratePermissionKey()
@@ -1548,7 +1578,7 @@ public class VoipServer
 
     private async Task HandleUpdateServerSettings(ConnectedClient client, UpdateServerSettingsRequest request)
     {
-        if (!client.User.EffectivePermissions.HasPermission(Permission.ViewServerLog))
+        if (!client.User.EffectivePermissions.HasPermission(Permission.EditServer))
         {
             await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit server settings" });
             return;
@@ -1639,6 +1669,11 @@ public class VoipServer
             SortId = request.SortId,
             IsDefault = request.IsDefault
         };
+        if (request.IsDefault)
+        {
+            foreach (var g in _dataService.PermissionGroups.ServerGroups) g.IsDefault = false;
+            foreach (var g in _serverInfo.ServerGroups) g.IsDefault = false;
+        }
         _dataService.AddServerGroup(groupData);
 
         var group = new Shared.Models.ServerGroup
@@ -1675,6 +1710,11 @@ public class VoipServer
         if (request.Permissions.HasValue) groupData.Permissions = (ulong)request.Permissions.Value;
         if (request.Color != null) groupData.Color = request.Color;
         if (request.SortId.HasValue) groupData.SortId = request.SortId.Value;
+        if (request.IsDefault == true)
+        {
+            foreach (var g in _dataService.PermissionGroups.ServerGroups) g.IsDefault = false;
+            foreach (var g in _serverInfo.ServerGroups) g.IsDefault = false;
+        }
         if (request.IsDefault.HasValue) groupData.IsDefault = request.IsDefault.Value;
 
         _dataService.UpdateServerGroup(groupData);
@@ -1715,6 +1755,14 @@ public class VoipServer
 
     private async Task HandleChatHistoryRequest(ConnectedClient client, ChatHistoryRequest request)
     {
+        var channel = _serverInfo.GetChannelById(request.ChannelId);
+        if (channel != null && channel.IsPasswordProtected && client.User.CurrentChannelId != channel.Id &&
+            !client.User.EffectivePermissions.HasPermission(Permission.BypassPassword))
+        {
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "Join the channel to read its history", RelatedMessageId = request.MessageId });
+            return;
+        }
+
         if (!_chatHistory.TryGetValue(request.ChannelId, out var allMessages))
         {
             allMessages = new List<ChatMessageData>();
@@ -1833,6 +1881,7 @@ public class VoipServer
             if (request.IsDefault.Value)
             {
                 foreach (var g in _dataService.PermissionGroups.ServerGroups) g.IsDefault = false;
+                foreach (var g in _serverInfo.ServerGroups) g.IsDefault = false;
             }
             groupData.IsDefault = request.IsDefault.Value;
         }
