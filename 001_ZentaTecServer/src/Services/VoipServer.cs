@@ -597,7 +597,7 @@ public class VoipServer
             ? _serverInfo.Channels.FirstOrDefault(c => c.IsDefault) ?? _serverInfo.Channels.FirstOrDefault()
             : _serverInfo.GetChannelById(connect.DefaultChannel);
         // A requested channel that would refuse a join (password or full) gives way to the default
-        if (defaultChannel != null && !string.IsNullOrEmpty(connect.DefaultChannel) &&
+        if (defaultChannel != null &&
             ((defaultChannel.IsPasswordProtected && !user.EffectivePermissions.HasPermission(Permission.BypassPassword)) ||
              (defaultChannel.IsFull && !user.EffectivePermissions.HasPermission(Permission.BypassMaxUsers))))
             defaultChannel = _serverInfo.Channels.FirstOrDefault(c => c.IsDefault) ?? _serverInfo.Channels.FirstOrDefault();
@@ -701,7 +701,7 @@ public class VoipServer
         {
             // A channel message goes to the sender's channel, whatever channel it names
             request.ChannelId = client.User.CurrentChannelId;
-            var channelId = request.ChannelId ?? client.User.CurrentChannelId ?? "";
+            var channelId = request.ChannelId ?? "";
 
             // Store message in chat history
             if (!string.IsNullOrEmpty(channelId))
