@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.WebSockets;
 using ZentaTec.Shared.Models;
 
 namespace ZentaTec.Server.Services;
@@ -5,12 +7,12 @@ namespace ZentaTec.Server.Services;
 public class ConnectedClient
 {
     public required User User { get; set; }
-    public required System.Net.WebSockets.WebSocket WebSocket { get; set; }
+    public required WebSocket WebSocket { get; set; }
     public string IpAddress { get; set; } = string.Empty;
     /// <summary>
     /// Null until a voice endpoint is known for this client.
     /// </summary>
-    public System.Net.IPEndPoint? VoiceEndpoint { get; set; }
+    public IPEndPoint? VoiceEndpoint { get; set; }
     public string SessionToken { get; set; } = string.Empty;
     /// <summary>
     /// Set from the UTC clock when the object is created, so connect times compare across server

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -25,7 +26,7 @@ public class VoipServer
     private readonly ConcurrentDictionary<string, List<ChatMessageData>> _chatHistory = new();
     private readonly ConcurrentDictionary<string, string> _channelPasswords = new();
     /// <summary>One send at a time per WebSocket, as WebSocket allows no parallel sends</summary>
-    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new();
+    private readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new();
 
     /// <summary>
     /// Longest control message taken from a client, in characters: room for a 1 MB group icon in
@@ -66,7 +67,7 @@ public class VoipServer
             HostMessage = settings.HostMessage,
             MaxClients = settings.MaxClients,
             SocialFeaturesEnabled = config.SocialFeaturesEnabled,
-            DefaultCodec = Enum.TryParse<Shared.Models.ServerCodec>(settings.DefaultCodec, out var c) ? c : Shared.Models.ServerCodec.OpusVoice,
+            DefaultCodec = Enum.TryParse<ServerCodec>(settings.DefaultCodec, out var c) ? c : ServerCodec.OpusVoice,
             DefaultCodecQuality = settings.DefaultCodecQuality
         };
 
@@ -106,7 +107,7 @@ public class VoipServer
         _logger.LogInformation("Saved {Count} channels to persistent storage", channels.Count);
     }
 
-    private ChannelData ConvertChannelToData(Shared.Models.Channel channel)
+    private ChannelData ConvertChannelToData(Channel channel)
     {
         var data = new ChannelData
         {
@@ -137,12 +138,12 @@ public class VoipServer
     {
         foreach (var groupData in _dataService.Data.ServerGroups)
         {
-            var group = new Shared.Models.ServerGroup
+            var group = new ServerGroup
             {
                 Id = groupData.Id,
                 Name = groupData.Name,
                 Description = groupData.Description,
-                Permissions = (Shared.Models.Permission)groupData.Permissions,
+                Permissions = (Permission)groupData.Permissions,
                 Color = groupData.Color,
                 SortId = groupData.SortId,
                 IsDefault = groupData.IsDefault,
@@ -164,9 +165,9 @@ public class VoipServer
         _logger.LogInformation("Loaded {Count} channels", _serverInfo.Channels.Count);
     }
 
-    private Shared.Models.Channel CreateChannelFromData(ChannelData data, string? parentId)
+    private Channel CreateChannelFromData(ChannelData data, string? parentId)
     {
-        var channel = new Shared.Models.Channel
+        var channel = new Channel
         {
             Id = data.Id,
             Name = data.Name,
@@ -195,9 +196,9 @@ public class VoipServer
         return channel;
     }
 
-    private Shared.Models.Channel CreateChannelFromConfig(ChannelConfig config, string? parentId, ref int position)
+    private Channel CreateChannelFromConfig(ChannelConfig config, string? parentId, ref int position)
     {
-        var channel = new Shared.Models.Channel
+        var channel = new Channel
         {
             Name = config.Name,
             Description = config.Description,
@@ -310,11 +311,11 @@ public class VoipServer
         }
     }
 
-    private async Task HandleClient(WebSocket webSocket, System.Net.IPEndPoint? remoteEndpoint, CancellationToken cancellationToken)
+    private async Task HandleClient(WebSocket webSocket, IPEndPoint? remoteEndpoint, CancellationToken cancellationToken)
     {
         var buffer = new byte[8192];
         ConnectedClient? client = null;
-        var messageBuilder = new System.Text.StringBuilder();
+        var messageBuilder = new StringBuilder();
 
         try
         {
@@ -386,7 +387,7 @@ public class VoipServer
         _logger.LogInformation("Client {Username} disconnected", client.User.Username);
     }
 
-    private async Task<ConnectedClient?> ProcessMessage(VoipMessage message, WebSocket webSocket, ConnectedClient? client, System.Net.IPEndPoint? remoteEndpoint)
+    private async Task<ConnectedClient?> ProcessMessage(VoipMessage message, WebSocket webSocket, ConnectedClient? client, IPEndPoint? remoteEndpoint)
     {
         switch (message)
         {
@@ -510,7 +511,7 @@ public class VoipServer
         return client;
     }
 
-    private async Task<ConnectedClient?> HandleConnect(ConnectRequest connect, WebSocket webSocket, System.Net.IPEndPoint? remoteEndpoint)
+    private async Task<ConnectedClient?> HandleConnect(ConnectRequest connect, WebSocket webSocket, IPEndPoint? remoteEndpoint)
     {
         if (string.IsNullOrWhiteSpace(connect.Nickname))
         {
@@ -547,7 +548,7 @@ public class VoipServer
         }
 
         var userData = _dataService.GetOrCreateUser(connect.UniqueId, connect.Nickname);
-        var user = new Shared.Models.User
+        var user = new User
         {
             Username = connect.Nickname,
             UniqueId = connect.UniqueId,
@@ -837,7 +838,7 @@ public class VoipServer
             };
             _dataService.AddBan(banData);
 
-            var ban = new Shared.Models.Ban
+            var ban = new Ban
             {
                 Id = banData.Id,
                 UniqueId = target.User.UniqueId,
@@ -871,7 +872,7 @@ public class VoipServer
             return;
         }
 
-        var channel = new Shared.Models.Channel
+        var channel = new Channel
         {
             Name = request.Name,
             Description = request.Description,
@@ -1021,7 +1022,7 @@ public class VoipServer
             target.User.ServerGroupIds.Remove(group.Id);
         }
 
-        target.User.EffectivePermissions = (Shared.Models.Permission)0;
+        target.User.EffectivePermissions = Permission.None;
         foreach (var gid in target.User.ServerGroupIds)
         {
             var g = _serverInfo.ServerGroups.FirstOrDefault(x => x.Id == gid);
@@ -1164,7 +1165,7 @@ public class VoipServer
         _logger.LogInformation("Voice receive loop ended");
     }
 
-    private async Task ProcessVoicePacket(byte[] data, System.Net.IPEndPoint source)
+    private async Task ProcessVoicePacket(byte[] data, IPEndPoint source)
     {
         if (data.Length < 1)
             return;
@@ -1332,7 +1333,7 @@ public class VoipServer
         }
     }
 
-    private async Task BroadcastUserUpdate(Shared.Models.User user, UserUpdateType updateType, string? previousChannelId = null,
+    private async Task BroadcastUserUpdate(User user, UserUpdateType updateType, string? previousChannelId = null,
         string? newChannelId = null, string? invokerId = null, string? invokerName = null, string? reason = null)
     {
         var notification = new UserUpdateNotification
@@ -1348,7 +1349,7 @@ public class VoipServer
         await BroadcastMessage(notification);
     }
 
-    private async Task BroadcastChannelUpdate(Shared.Models.Channel channel, ChannelUpdateType updateType,
+    private async Task BroadcastChannelUpdate(Channel channel, ChannelUpdateType updateType,
         string? invokerId = null, string? invokerName = null)
     {
         var notification = new ChannelUpdateNotification
@@ -1415,7 +1416,7 @@ public class VoipServer
         {
             Key = key,
             CreatedAt = DateTime.UtcNow,
-            Permissions = Shared.Models.Permission.ServerAdmin_Full
+            Permissions = Permission.ServerAdmin_Full
         };
         _permissionKeys[key] = keyInfo;
         _logger.LogInformation("Permission key generated: {Key}", key);
@@ -1496,11 +1497,11 @@ public class VoipServer
         var adminGroup = _serverInfo.ServerGroups.FirstOrDefault(g => g.Id == adminGroupData.Id);
         if (adminGroup == null)
         {
-            adminGroup = new Shared.Models.ServerGroup
+            adminGroup = new ServerGroup
             {
                 Id = adminGroupData.Id,
                 Name = adminGroupData.Name,
-                Permissions = (Shared.Models.Permission)adminGroupData.Permissions,
+                Permissions = (Permission)adminGroupData.Permissions,
                 Color = adminGroupData.Color,
                 SortId = adminGroupData.SortId,
                 IsDefault = adminGroupData.IsDefault,
@@ -1514,7 +1515,7 @@ public class VoipServer
             client.User.ServerGroupIds.Add(adminGroup.Id);
         }
 
-        client.User.EffectivePermissions = (Shared.Models.Permission)0;
+        client.User.EffectivePermissions = Permission.None;
         foreach (var gid in client.User.ServerGroupIds)
         {
             var g = _serverInfo.ServerGroups.FirstOrDefault(x => x.Id == gid);
@@ -1676,11 +1677,11 @@ public class VoipServer
         }
         _dataService.AddServerGroup(groupData);
 
-        var group = new Shared.Models.ServerGroup
+        var group = new ServerGroup
         {
             Id = groupData.Id,
             Name = groupData.Name,
-            Permissions = (Shared.Models.Permission)request.Permissions,
+            Permissions = (Permission)request.Permissions,
             Color = groupData.Color,
             SortId = groupData.SortId,
             IsDefault = groupData.IsDefault
@@ -1723,7 +1724,7 @@ public class VoipServer
         if (group != null)
         {
             group.Name = groupData.Name;
-            group.Permissions = (Shared.Models.Permission)groupData.Permissions;
+            group.Permissions = (Permission)groupData.Permissions;
             group.Color = groupData.Color;
             group.SortId = groupData.SortId;
             group.IsDefault = groupData.IsDefault;
@@ -1842,7 +1843,7 @@ public class VoipServer
             Id = g.Id,
             Name = g.Name,
             Description = g.Description,
-            Permissions = (Shared.Models.Permission)g.Permissions,
+            Permissions = (Permission)g.Permissions,
             ChannelId = g.ChannelId,
             SortId = g.SortId,
             IconData = _dataService.GetGroupIcon(g.IconFileName)
@@ -1894,7 +1895,7 @@ public class VoipServer
             group.Name = groupData.Name;
             group.Description = groupData.Description;
             group.Color = groupData.Color;
-            group.Permissions = (Shared.Models.Permission)groupData.Permissions;
+            group.Permissions = (Permission)groupData.Permissions;
             group.SortId = groupData.SortId;
             group.IsDefault = groupData.IsDefault;
         }
@@ -1926,7 +1927,7 @@ public class VoipServer
                 Id = g.Id,
                 Name = g.Name,
                 Description = g.Description,
-                Permissions = (Shared.Models.Permission)g.Permissions,
+                Permissions = (Permission)g.Permissions,
                 ChannelId = g.ChannelId,
                 SortId = g.SortId
             }).ToList()
@@ -1959,7 +1960,7 @@ public class VoipServer
                 Id = g.Id,
                 Name = g.Name,
                 Description = g.Description,
-                Permissions = (Shared.Models.Permission)g.Permissions,
+                Permissions = (Permission)g.Permissions,
                 ChannelId = g.ChannelId,
                 SortId = g.SortId
             }).ToList()
@@ -1983,7 +1984,7 @@ public class VoipServer
                 Id = g.Id,
                 Name = g.Name,
                 Description = g.Description,
-                Permissions = (Shared.Models.Permission)g.Permissions,
+                Permissions = (Permission)g.Permissions,
                 ChannelId = g.ChannelId,
                 SortId = g.SortId
             }).ToList()
@@ -2146,7 +2147,7 @@ public class VoipServer
             }
         }
 
-        targetClient.User.EffectivePermissions = (Shared.Models.Permission)0;
+        targetClient.User.EffectivePermissions = Permission.None;
         foreach (var gid in targetClient.User.ServerGroupIds)
         {
             var g = _serverInfo.ServerGroups.FirstOrDefault(x => x.Id == gid);

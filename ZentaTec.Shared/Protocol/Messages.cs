@@ -93,7 +93,7 @@ public abstract class VoipMessage
     /// <summary>
     /// Unique message ID for tracking
     /// </summary>
-    public string MessageId { get; set; } = System.Guid.NewGuid().ToString();
+    public string MessageId { get; set; } = Guid.NewGuid().ToString();
 
     /// <summary>
     /// Message timestamp
