@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
+using ZentaTec.Shared.Models;
 
 namespace ZentaTec.Server.Services;
 
@@ -194,7 +195,7 @@ public class ServerDataService
                 {
                     Id = ModeratorGroupId,
                     Name = "Moderator",
-                    Permissions = 275294724031,
+                    Permissions = (ulong)Permission.Moderator,
                     Color = "#9b59b6",
                     SortId = 1,
                     IsDefault = false,
@@ -204,7 +205,7 @@ public class ServerDataService
                 {
                     Id = MemberGroupId,
                     Name = "Member",
-                    Permissions = 532031,
+                    Permissions = (ulong)Permission.Member,
                     Color = "#3498db",
                     SortId = 2,
                     IsDefault = true,
@@ -214,7 +215,7 @@ public class ServerDataService
                 {
                     Id = GuestGroupId,
                     Name = "Guest",
-                    Permissions = 543,
+                    Permissions = (ulong)Permission.Guest,
                     Color = "#95a5a6",
                     SortId = 3,
                     IsDefault = false,

@@ -515,19 +515,19 @@ public class VoipServer
     {
         if (string.IsNullOrWhiteSpace(connect.Nickname))
         {
-            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = "invalid_nickname", ErrorMessage = "Nickname is required" });
+            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = ErrorCodes.InvalidNickname, ErrorMessage = "Nickname is required" });
             return null;
         }
 
         if (!string.IsNullOrEmpty(_config.Password) && connect.Password != _config.Password)
         {
-            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = "invalid_password", ErrorMessage = "Invalid server password" });
+            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = ErrorCodes.InvalidPassword, ErrorMessage = "Invalid server password" });
             return null;
         }
 
         if (_clients.Count >= _config.MaxClients - _config.ReservedSlots)
         {
-            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = "server_full", ErrorMessage = "Server is full" });
+            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = ErrorCodes.ServerFull, ErrorMessage = "Server is full" });
             return null;
         }
 
@@ -536,14 +536,14 @@ public class VoipServer
         if (ban != null)
         {
             var reason = ban.ExpiresAt.HasValue ? $"You are banned until {ban.ExpiresAt:g}: {ban.Reason}" : $"You are permanently banned: {ban.Reason}";
-            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = "banned", ErrorMessage = reason });
+            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = ErrorCodes.Banned, ErrorMessage = reason });
             return null;
         }
 
         var memoryBan = _serverInfo.Bans.FirstOrDefault(b => b.UniqueId == connect.UniqueId || (remoteEndpoint != null && b.IpAddress == remoteEndpoint.Address.ToString()));
         if (memoryBan != null && (memoryBan.IsPermanent || memoryBan.ExpiresAt > DateTime.UtcNow))
         {
-            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = "banned", ErrorMessage = "You are banned: " + memoryBan.Reason });
+            await SendMessage(webSocket, new ConnectResponse { Success = false, ErrorCode = ErrorCodes.Banned, ErrorMessage = "You are banned: " + memoryBan.Reason });
             return null;
         }
 
@@ -638,7 +638,7 @@ public class VoipServer
         var channel = _serverInfo.GetChannelById(request.ChannelId);
         if (channel == null)
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "channel_not_found", ErrorMessage = "Channel not found", RelatedMessageId = request.MessageId });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.ChannelNotFound, ErrorMessage = "Channel not found", RelatedMessageId = request.MessageId });
             return;
         }
 
@@ -683,7 +683,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.SendMessages))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to send messages" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to send messages" });
             return;
         }
 
@@ -720,7 +720,7 @@ public class VoipServer
         {
             if (!client.User.EffectivePermissions.HasPermission(Permission.MuteUser))
             {
-                await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to mute users" });
+                await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to mute users" });
                 return;
             }
 
@@ -780,7 +780,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.KickUser))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to kick users" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to kick users" });
             return;
         }
 
@@ -797,7 +797,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.BanUser))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to ban users" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to ban users" });
             return;
         }
 
@@ -908,7 +908,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteChannel))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to delete channels" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to delete channels" });
             return;
         }
 
@@ -952,7 +952,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.EditChannel))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit channels" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to edit channels" });
             return;
         }
 
@@ -1001,7 +1001,7 @@ public class VoipServer
         var requiredPerm = request.IsAssign ? Permission.AssignServerGroup : Permission.RemoveServerGroup;
         if (!client.User.EffectivePermissions.HasPermission(requiredPerm))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to manage groups" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to manage groups" });
             return;
         }
 
@@ -1187,7 +1187,7 @@ public class VoipServer
                         _logger.LogInformation("Voice endpoint registered for {User} at {Endpoint}", voiceClient.User.Username, source);
 
                         // Send ACK multiple times to handle UDP packet loss
-                        var ack = new byte[] { 6 };
+                        var ack = new[] { (byte)VoicePacketType.InitAck };
                         for (int i = 0; i < 3; i++)
                         {
                             await _udpClient!.SendAsync(ack, ack.Length, source);
@@ -1212,7 +1212,7 @@ public class VoipServer
             return;
         }
 
-        if (data.Length < 20)
+        if (data.Length < VoicePacket.HeaderSize)
             return;
 
         var packet = VoicePacket.Deserialize(data);
@@ -1581,7 +1581,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.EditServer))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit server settings" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to edit server settings" });
             return;
         }
 
@@ -1696,7 +1696,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.EditServerGroup))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit server groups" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to edit server groups" });
             return;
         }
 
@@ -1737,7 +1737,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteServerGroup))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to delete server groups" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to delete server groups" });
             return;
         }
 
@@ -1760,7 +1760,7 @@ public class VoipServer
         if (channel != null && channel.IsPasswordProtected && client.User.CurrentChannelId != channel.Id &&
             !client.User.EffectivePermissions.HasPermission(Permission.BypassPassword))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "Join the channel to read its history", RelatedMessageId = request.MessageId });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "Join the channel to read its history", RelatedMessageId = request.MessageId });
             return;
         }
 
@@ -1802,7 +1802,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.GrantTalk))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to grant talk power" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to grant talk power" });
             return;
         }
 
@@ -1818,7 +1818,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.RevokeTalk))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to revoke talk power" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to revoke talk power" });
             return;
         }
 
@@ -1907,7 +1907,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.CreateChannelGroup))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to create channel groups" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to create channel groups" });
             return;
         }
 
@@ -1938,7 +1938,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.EditChannelGroup))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to edit channel groups" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to edit channel groups" });
             return;
         }
 
@@ -1971,7 +1971,7 @@ public class VoipServer
     {
         if (!client.User.EffectivePermissions.HasPermission(Permission.DeleteChannelGroup))
         {
-            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = "permission_denied", ErrorMessage = "You don't have permission to delete channel groups" });
+            await SendMessage(client.WebSocket, new ErrorResponse { ErrorCode = ErrorCodes.PermissionDenied, ErrorMessage = "You don't have permission to delete channel groups" });
             return;
         }
 
@@ -2085,7 +2085,7 @@ public class VoipServer
                 return;
             }
 
-            if (!request.IsAssign && request.GroupId == "server-admin" && userData.IsFoundingAdmin)
+            if (!request.IsAssign && request.GroupId == ServerDataService.ServerAdminGroupId && userData.IsFoundingAdmin)
             {
                 await SendMessage(client.WebSocket, new AssignUserGroupResponse { Success = false, ErrorMessage = "Cannot remove Server Admin from the founding administrator" });
                 return;
