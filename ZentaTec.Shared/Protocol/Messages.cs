@@ -38,7 +38,7 @@ namespace ZentaTec.Shared.Protocol;
 [JsonDerivedType(typeof(VoiceStateUpdate), "voice_state")]
 [JsonDerivedType(typeof(PermissionUpdateRequest), "permission_update")]
 [JsonDerivedType(typeof(ServerGroupAssignRequest), "server_group_assign")]
-// New Protocol Parity Messages
+// Pokes, Whispers, Lists, Away and Tokens
 [JsonDerivedType(typeof(PokeRequest), "poke")]
 [JsonDerivedType(typeof(PokeNotification), "poke_notification")]
 [JsonDerivedType(typeof(WhisperRequest), "whisper")]
