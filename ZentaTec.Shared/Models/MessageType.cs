@@ -2,12 +2,10 @@ namespace ZentaTec.Shared.Models;
 
 /// <summary>
 /// Kinds of chat messages.
+/// Values are positional; add new kinds at the end to keep existing numeric values.
 /// </summary>
 public enum MessageType
 {
-    /// <summary>
-    /// Values are positional; add new kinds at the end to keep existing numeric values.
-    /// </summary>
     Channel,
     Server,
     Private,

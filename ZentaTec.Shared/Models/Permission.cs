@@ -116,13 +116,11 @@ public enum Permission : ulong
 
 /// <summary>
 /// Server codec settings for synchronization.
+/// Ordinal order matches ChannelCodec; casting between the two by number depends on both lists
+/// keeping the same order.
 /// </summary>
 public enum ServerCodec
 {
-    /// <summary>
-    /// Ordinal order matches ChannelCodec; casting between the two by number depends on both lists
-    /// keeping the same order.
-    /// </summary>
     OpusVoice,       // Default, VoIP
     OpusMusic,       // High quality for streaming
     Speex,           // Legacy compatibility

@@ -4,12 +4,10 @@ namespace ZentaTec.Shared.Protocol;
 
 /// <summary>
 /// Channel change types.
+/// Values are positional; add new kinds only at the end so existing numbers keep their meaning.
 /// </summary>
 public enum ChannelUpdateType
 {
-    /// <summary>
-    /// Values are positional; add new kinds only at the end so existing numbers keep their meaning.
-    /// </summary>
     Created,
     Deleted,
     Modified,
@@ -20,12 +18,10 @@ public enum ChannelUpdateType
 
 /// <summary>
 /// User update types.
+/// Values are positional; add new kinds only at the end so existing numbers keep their meaning.
 /// </summary>
 public enum UserUpdateType
 {
-    /// <summary>
-    /// Values are positional; add new kinds only at the end so existing numbers keep their meaning.
-    /// </summary>
     Connected,
     Disconnected,
     JoinedChannel,
@@ -46,13 +42,11 @@ public enum UserUpdateType
 
 /// <summary>
 /// Common error codes.
+/// These strings are sent as codes, so changing one means changing every place that matches on
+/// it.
 /// </summary>
 public static class ErrorCodes
 {
-    /// <summary>
-    /// These strings are sent as codes, so changing one means changing every place that matches on
-    /// it.
-    /// </summary>
     public const string InvalidPassword = "invalid_password";
     public const string ChannelFull = "channel_full";
     public const string ChannelNotFound = "channel_not_found";

@@ -2,12 +2,10 @@ namespace ZentaTec.Shared.Protocol;
 
 /// <summary>
 /// Types of voice packets sent over UDP.
+/// The byte values are explicit, so they stay the same however the list is reordered.
 /// </summary>
 public enum VoicePacketType : byte
 {
-    /// <summary>
-    /// The byte values are explicit, so they stay the same however the list is reordered.
-    /// </summary>
     Voice = 0,
     Whisper = 1,
     KeepAlive = 2,
@@ -19,13 +17,11 @@ public enum VoicePacketType : byte
 
 /// <summary>
 /// Voice packet flags.
+/// Several flags can be set together in one byte; bits 6 and 7 are unused.
 /// </summary>
 [Flags]
 public enum VoicePacketFlags : byte
 {
-    /// <summary>
-    /// Several flags can be set together in one byte; bits 6 and 7 are unused.
-    /// </summary>
     None = 0,
     Speaking = 1 << 0,
     Muted = 1 << 1,
