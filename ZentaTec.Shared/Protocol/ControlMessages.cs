@@ -1,5 +1,3 @@
-using ZentaTec.Shared.Models;
-
 namespace ZentaTec.Shared.Protocol;
 
 /// <summary>

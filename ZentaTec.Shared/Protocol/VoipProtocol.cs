@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using System.Text.Json;
 using ZentaTec.Shared.Models;
 
 namespace ZentaTec.Shared.Protocol;
